@@ -1,14 +1,21 @@
 using System;
+using System.Data.SqlClient;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
+using System.Threading;
 using MinoTia.Security.Authorization.DataUtil;
 using Xunit;
 
 public class User
 {
     public int Id { get; set; }
+    public string Name { get; set; }
+    public string Email { get; set; } = "unset";
+    public string Note { get; set; } = "unset";
 }
 
 [ServiceContract]
@@ -27,9 +34,11 @@ public class ConnectionService : IConnectionService
     }
 }
 
-public static class Free
+public class Server
 {
-    public static int Port()
+    public readonly string Connection;
+
+    public static int FreePort()
     {
         TcpListener l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
@@ -37,14 +46,34 @@ public static class Free
         l.Stop();
         return port;
     }
+
+    public Server()
+    {
+        int port = FreePort();
+        string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
+        new Thread(() => SqlServer.Main(new[] { port.ToString(), data })) { IsBackground = true }.Start();
+        for (int i = 0; ; i++)
+            try { new TcpClient("127.0.0.1", port).Close(); break; }
+            catch (SocketException) when (i < 100) { Thread.Sleep(50); }
+        Connection = "Server=127.0.0.1," + port + ";User ID=sa;Password=x;Database=Auth";
+    }
 }
 
-public class Tests
+public class Tests : IClassFixture<Server>
 {
+    private readonly string connection;
+    private readonly DB<User> users;
+
+    public Tests(Server server)
+    {
+        connection = server.Connection;
+        users = new DB<User>(connection);
+    }
+
     [Fact]
     public void DefaultConstructorReadsTheServiceConfiguration()
     {
-        string address = "http://127.0.0.1:" + Free.Port() + "/ConnectionService";
+        string address = "http://127.0.0.1:" + Server.FreePort() + "/ConnectionService";
         string config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ConnectionService.config");
         ServiceHost host = new ServiceHost(typeof(ConnectionService));
         host.AddServiceEndpoint(typeof(IConnectionService), new BasicHttpBinding(), address);
@@ -63,5 +92,44 @@ public class Tests
         {
             host.Close();
         }
+    }
+
+    [Fact]
+    public void ExecuteReaderFillsPropertiesByColumnName()
+    {
+        // bob's Email is NULL and no column is named Note: both keep their defaults
+        Assert.Equal(new[] { "1 alice alice@example.org unset", "2 bob unset unset", "3 carol carol@example.org unset" },
+            users.ExecuteReader("GetUsersInRole", new SqlParameter("@role", "Reader")).Select(u => u.Id + " " + u.Name + " " + u.Email + " " + u.Note));
+    }
+
+    [Fact]
+    public void ExecuteReaderWithoutParameters()
+    {
+        Assert.Equal(new[] { "alice", "bob", "carol" }, users.ExecuteReader("GetUsers").Select(u => u.Name));
+    }
+
+    [Fact]
+    public void ReadOneReturnsFirstRowOrDefault()
+    {
+        Assert.Equal("carol", users.ReadOne("GetUser", new SqlParameter("@id", 3)).Name);
+        Assert.Null(users.ReadOne("GetUser", new SqlParameter("@id", 99)));
+    }
+
+    [Fact]
+    public void ExecuteScalarCastsTheValue()
+    {
+        Assert.Equal(3L, new DB<long>(connection).ExecuteScalar("CountUsersInRole", new SqlParameter("@role", "Reader")));
+    }
+
+    [Fact]
+    public void CallsAreTracedOnEntryAndExitWhenSwitchedOn()
+    {
+        // tests/App.config switches IWTrace on
+        StringWriter lines = new StringWriter();
+        TextWriterTraceListener listener = new TextWriterTraceListener(lines);
+        Trace.Listeners.Add(listener);
+        try { users.ReadOne("GetUser", new SqlParameter("@id", 1)); }
+        finally { Trace.Listeners.Remove(listener); }
+        Assert.Matches(@"(?s)Entry (MinoTia\.Security\.Authorization\.DataUtil\.DB`1\[T\]\.ReadOne)\s.*Exit \1 [\d.]+ ms", lines.ToString());
     }
 }

@@ -1,0 +1,1 @@
+SELECT Id, Name, Email FROM Users WHERE Id = @id;

@@ -1,0 +1,1 @@
+SELECT Id, Name, Email FROM Users ORDER BY Id;
