@@ -111,8 +111,8 @@ public class Tests : IClassFixture<Server>
     [Fact]
     public void ReadOneReturnsFirstRowOrDefault()
     {
-        Assert.Equal("carol", users.ReadOne("GetUser", new SqlParameter("@id", 3)).Name);
-        Assert.Null(users.ReadOne("GetUser", new SqlParameter("@id", 99)));
+        Assert.Equal("alice", users.ReadOne("GetUsersInRole", new SqlParameter("@role", "Reader")).Name);
+        Assert.Null(users.ReadOne("GetUsersInRole", new SqlParameter("@role", "Nobody")));
     }
 
     [Fact]
