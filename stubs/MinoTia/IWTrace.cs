@@ -11,15 +11,8 @@ namespace MinoTia.Tracing
     {
         private static readonly BooleanSwitch Switch = new BooleanSwitch("IWTrace", "Entry/exit tracing");
 
-        public static bool IsEntryEnabled
-        {
-            get { return Switch.Enabled; }
-        }
-
-        public static bool IsExitEnabled
-        {
-            get { return Switch.Enabled; }
-        }
+        public static bool IsEntryEnabled => Switch.Enabled;
+        public static bool IsExitEnabled => Switch.Enabled;
 
         public static void Entry(MethodBase method, DateTime start)
         {
