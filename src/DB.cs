@@ -136,10 +136,10 @@ namespace MinoTia.Security.Authorization.DataUtil
                     var reader = DBUtil.ExecuteReader(conn, procName, parameters);
                     while (reader.Read())
                     {
-                        // Value types start from default(T) rather than being constructed;
-                        // reference types need the public parameterless constructor that the new()
-                        // constraint requires.
-                        T elem = typeof(T).IsValueType ? default(T) : new T();
+                        // Value types start from default(T), boxed so that SetValue fills the value
+                        // that is added; reference types need the public parameterless constructor
+                        // that the new() constraint requires.
+                        object elem = typeof(T).IsValueType ? default(T) : new T();
 
                         // Every public property is looked up by name for each row, so adding a
                         // property to T makes it expect a matching column.
@@ -156,7 +156,7 @@ namespace MinoTia.Security.Authorization.DataUtil
                             }
                             catch { }
                         }
-                        ret.Add(elem);
+                        ret.Add((T)elem);
                     }
                 }
                 return ret;

@@ -18,6 +18,11 @@ public class User
     public string Note { get; set; } = "unset";
 }
 
+public struct UserName
+{
+    public string Name { get; set; }
+}
+
 [ServiceContract]
 public interface IConnectionService
 {
@@ -106,6 +111,7 @@ public class Tests : IClassFixture<Server>
     public void ExecuteReaderWithoutParameters()
     {
         Assert.Equal(new[] { "alice", "bob", "carol" }, users.ExecuteReader("GetUsers").Select(u => u.Name));
+        Assert.Equal(new[] { "alice", "bob", "carol" }, new DB<UserName>(connection).ExecuteReader("GetUsers").Select(u => u.Name));
     }
 
     [Fact]
