@@ -179,8 +179,7 @@ namespace MinoTia.Security.Authorization.DataUtil
                 IWTrace.Entry(MethodBase.GetCurrentMethod(), start);
             try
             {
-                T ret;
-                ret = default(T);
+                T ret = default(T);
 
                 List<T> lst = ExecuteReader(procName, parameters);
                 // With no rows this returns default(T), which is null for reference types. All
